@@ -11,6 +11,7 @@ using BrideFen.Models;
 using BrideFen.Recording;
 using BrideFen.Services;
 using BrideFen.UI;
+using CaptureMode = BrideFen.Models.CaptureMode;
 
 namespace BrideFen;
 
