@@ -189,11 +189,13 @@ internal sealed class Recorder : IDisposable
 
     private void Run(TaskCompletionSource started)
     {
-        MediaFoundationInterop.MFStartup(MediaFoundationInterop.MF_VERSION, 0);
         Exception? failure = null;
-        var recording = false;
+        bool mediaFoundation = false, recording = false;
         try
         {
+            // Fails on Windows editions without the Media Feature Pack.
+            MediaFoundationInterop.MFStartup(MediaFoundationInterop.MF_VERSION, 0);
+            mediaFoundation = true;
             OpenScreen();
             OpenAudio();
             OpenWriter();
@@ -215,7 +217,7 @@ internal sealed class Recorder : IDisposable
         // Release finalizes the file, so a recording that failed midway still leaves a playable part.
         try { Release(); }
         catch (Exception ex) { failure ??= ex; }
-        MediaFoundationInterop.MFShutdown();
+        if (mediaFoundation) MediaFoundationInterop.MFShutdown();
 
         if (!recording)
         {
