@@ -59,7 +59,6 @@ internal sealed class Recorder : IDisposable
     private Thread? _thread;
     private volatile bool _stopRequested;
     private Exception? _failure;
-    private bool _disposed;
 
     // Owned by the recorder thread.
     private ID3D11Device? _device;
@@ -156,10 +155,11 @@ internal sealed class Recorder : IDisposable
         return OutputPath;
     }
 
+    /// <summary>
+    /// Safe to call again: Stop does nothing on an idle recorder.
+    /// </summary>
     public void Dispose()
     {
-        if (_disposed) return;
-        _disposed = true;
         // Dispose must not throw; a failure while finalizing here has nobody left to tell.
         try { Stop(); } catch { }
     }
