@@ -13,7 +13,9 @@ public class ServiceTests
     static ServiceTests()
     {
         // SettingsService reads the roaming folder once; on Linux that folder is XDG_CONFIG_HOME, so
-        // no real settings are touched.
+        // no real settings are touched. .NET gives an empty path for a folder that does not exist,
+        // so it is made before SettingsService is first used.
+        Directory.CreateDirectory(ConfigHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
     }
 
