@@ -253,7 +253,7 @@ public partial class MainWindow : Window
             // before the try. Only a file under 1024 bytes is removed, so a partial recording is
             // kept.
             _recorder = null; CloseRegionBorder(); CloseRecordingOverlay(); KeepAwake(false); TryDeleteEmptyOutput(options.OutputPath);
-            ShowMainWindow(); ShowError("无法开始录制：" + ex.Message);
+            ShowMainWindow(); ShowError(_pendingError ?? "无法开始录制：" + ex.Message); _pendingError = null;
             _tray?.UpdateState(RecorderState.Idle, TimeSpan.Zero);
         }
         finally
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
             // deferred while _busy was set is shown.
             if (_recorder is { State: RecorderState.Idle } failed)
             {
-                _recorder = null; CloseRegionBorder(); KeepAwake(false); ShowMainWindow();
+                _recorder = null; CloseRegionBorder(); CloseRecordingOverlay(); KeepAwake(false); ShowMainWindow();
                 StatusText.Text = "录制异常结束"; SetWarning(_pendingError ?? "录制已中止，请检查显示器状态。"); _pendingError = null;
                 try { failed.Dispose(); } catch { }
             }

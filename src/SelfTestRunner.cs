@@ -86,7 +86,7 @@ internal static class SelfTestRunner
             File.WriteAllText(inspectPath,
                 $"{(success ? "PASS" : "FAIL")}\n" +
                 $"output={options.OutputPath}\n" +
-                $"bytes={info.Length}\n" +
+                $"bytes={(info.Exists ? info.Length : 0)}\n" +
                 $"elapsed={recorder.Elapsed}\n" +
                 $"audioEnabled={recorder.AudioEnabled}\n" +
                 $"warning={recorder.Warning ?? "-"}\n");
