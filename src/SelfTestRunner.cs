@@ -71,7 +71,7 @@ internal static class SelfTestRunner
                 ShowRegionBorder = false,
                 OutputPath = outputOverride ?? Path.Combine(
                     Path.GetTempPath(),
-                    $"drarolix-selftest-{System.DateTime.Now:yyyyMMdd-HHmmss}.mp4")
+                    $"drarolix-selftest-{DateTime.Now:yyyyMMdd-HHmmss}.mp4")
             };
 
             using var recorder = new Recorder(options);

@@ -48,7 +48,7 @@ public partial class RecordingOverlayWindow : Window
         _pauseResume = pauseResume;
         _stop = stop;
 
-        ScopeText.Text = $"{"码粒录屏"} · {options.Region.Width} × {options.Region.Height}";
+        ScopeText.Text = $"码粒录屏 · {options.Region.Width} × {options.Region.Height}";
         AudioText.Text = BuildAudioText(options);
         SpeedFpsText.Text = $"0.0 MB/s · {options.Fps} FPS";
 
